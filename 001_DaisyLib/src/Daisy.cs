@@ -195,7 +195,7 @@ namespace DaisyLib
             }
             else HX = s1;
 
-            for (i = 1; i <= HX.Length - 1; i++)
+            for (i = 1; i <= HX.Length; i++)
             {
                 if (Operators.ConditionalCompareObjectNotEqual(Conversion.Int("&H" + Strings.Mid(HX, i, 1)), (B[i - 1] - 48), false))
                 {

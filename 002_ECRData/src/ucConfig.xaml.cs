@@ -1,4 +1,4 @@
-using Daisy;
+using DaisyLib;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
