@@ -46,6 +46,7 @@ namespace ECRData.butoane
                 RandList.Add(rand);
                 UpdateEnabledCells(rand);
             }
+            if (ls.Count % 7 != 0) { RandList.Add(rand); UpdateEnabledCells(rand); }
             return RandList;
         }
 
