@@ -150,7 +150,7 @@ namespace ECRData {
 //==========================================
 		string nrziletext;
 		private void vkey_KeyClick(string k) {
-			if(string.Compare(k,"Renunt",true)==0) {
+			if(string.Compare(k,"Cancel",true)==0) {
 				popvk.IsOpen = false;
 				txtNrZile.Text = nrziletext;
 				dpStart.Focus();
@@ -161,7 +161,7 @@ namespace ECRData {
 				be.UpdateSource();
 				dpStart.Focus();
 			} else
-			if(string.Compare(k,"del",true)==0) {
+			if(string.Compare(k,"C",true)==0) {
 				this.txtNrZile.Text = "";
 			} else this.txtNrZile.Text += k;
 		}
