@@ -58,6 +58,7 @@ namespace ECRNetManager
                 {                   
                     ECRNetManager.MainWindow.Offline = bv;
                 } 
+                bool.TryParse(ECRData.General.GetSetting("Config", "develop", path, "false").Trim(), out develop);
             }
 
             if ((ApplicationDeployment.IsNetworkDeployed) )

@@ -22,7 +22,7 @@ namespace ECRNetManager
 
     #region Dependency Property: PreturiSortTraseu
     public static readonly DependencyProperty PreturiSortTraseuProperty =
-      DependencyProperty.Register("PreturiSortTraseu", typeof(bool), typeof(TraseuWin), new PropertyMetadata(true));
+      DependencyProperty.Register("PreturiSortTraseu", typeof(bool), typeof(ucListaPLU), new PropertyMetadata(true));
     /// <summary>
     /// Bound to the grid's CanUserAddRows, so new rows can be typed in only while the list is in
     /// route order.
