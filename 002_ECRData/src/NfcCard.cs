@@ -258,9 +258,9 @@ namespace ECRData
                     else
                     {
                         if (!EroareValidare)
-                            varep.CloseWin();
+                            VarepClose();
                         else if (!string.IsNullOrWhiteSpace(err))
-                            varep.ShowError(err);
+                            VarepErr(err);
                     }
                 }
                 System.Threading.Thread.Sleep(200);
@@ -276,11 +276,14 @@ namespace ECRData
         public bool ParseError { get { return deter; } }
 
         #region Verificare Repetare
-        private ValidareRepetare varep;
-        private CasaMarcatWin casamw = null;
+        private object varep;
+        private object casamw;
+        void VarepClose() { ((ValidareRepetare)varep).CloseWin(); }
+        void VarepErr(string e) { ((ValidareRepetare)varep).ShowError(e); }
+        void CasaOk() { ((CasaMarcatWin)casamw).RepetareValidareOK(IdCard); }
         public void ShowValidareRepetare(Window par)
         {
-            varep = new ValidareRepetare();
+            ValidareRepetare varep = new ValidareRepetare(); this.varep = varep;
             varep.Owner = par;
             if (par != null && par.GetType() == typeof(CasaMarcatWin))
                 casamw = (CasaMarcatWin)par;
@@ -296,7 +299,7 @@ namespace ECRData
         void Varep_Closed(object sender, EventArgs e)
         {
             if (varep != null)
-                varep.Closed -= new EventHandler(Varep_Closed);
+                ((ValidareRepetare)varep).Closed -= new EventHandler(Varep_Closed);
             
             EroareValidare = false;
 
@@ -610,14 +613,14 @@ namespace ECRData
                                 {
                                     EroareValidare = false;
                                     if (casamw != null)
-                                        casamw.RepetareValidareOK(IdCard);
+                                        CasaOk();
                                 }
                                 else
-                                    varep.ShowError(err);
+                                    VarepErr(err);
                             }
                         }
                         else
-                            varep.ShowError("Alt card fata de cel validat anterior");
+                            VarepErr("Alt card fata de cel validat anterior");
                     }
                 }
                 catch (Exception ex)
