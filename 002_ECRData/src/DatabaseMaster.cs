@@ -10,8 +10,8 @@ using Newtonsoft.Json;
 namespace ECRData
 {
     /// <summary>
-    /// Fisierul master al casei de marcat: antetul (seria, codul de acces, tipul, nr. de fisiere, userul) criptat cu
-    /// cheia data la Open, setarile aparatelor din ini si jurnalul de bilete (datelog), care se transmite la API.
+    /// The register's master file: the header (serial, access code, type, number of files, user) encrypted with the
+    /// key given to Open, the device settings from the ini and the ticket journal (datelog), which is sent to the API.
     /// </summary>
     [JsonObject(MemberSerialization.OptIn)]
     public class DatabaseMaster : INotifyPropertyChanged
@@ -27,7 +27,7 @@ namespace ECRData
         private ECRContext ecrcontext;
         private object scriere = new object(), transmisie = new object();
 
-        #region antet (fisierul master)
+        #region header (the master file)
         [JsonProperty]
         public string SerieCasa { get { return mSerieCasa; } set { mSerieCasa = value; OnPropertyChanged("SerieCasa"); } }
         [JsonProperty]
@@ -40,7 +40,7 @@ namespace ECRData
         public string UserName { get { return mUserName; } set { mUserName = value; OnPropertyChanged("UserName"); } }
         #endregion
 
-        #region setari din ini (salvate de ucConfig)
+        #region ini settings (saved by ucConfig)
         public string DPrintCom { get { return mDPrintCom; } set { mDPrintCom = value; OnPropertyChanged("DPrintCom"); } }
         public string DPrintFile { get { return mDPrintFile; } set { mDPrintFile = value; OnPropertyChanged("DPrintFile"); } }
         public string GPSCom { get { return mGPSCom; } set { mGPSCom = value; OnPropertyChanged("GPSCom"); } }
@@ -52,14 +52,14 @@ namespace ECRData
         public string VideoFtpPwd { get { return mVideoFtpPwd; } set { mVideoFtpPwd = value; OnPropertyChanged("VideoFtpPwd"); } }
         #endregion
 
-        //valori calculate la verificarea casei
+        //values worked out by the register check
         public bool SerieOK { get; set; }
         public string SerieError { get; set; }
-        public int NrRamase { get; set; } //bilete netransmise
+        public int NrRamase { get; set; } //tickets not yet uploaded
 
         public ECRContext ECRContext { get { return ecrcontext; } }
         public bool Opened { get; private set; }
-        /// <summary>Jurnalul casei (datelog.log in folderul aplicatiei).</summary>
+        /// <summary>The register's journal (datelog.log in the program's folder).</summary>
         public datelog Jurnal { get { return jurnal; } }
 
         public void Open(string pkey, ECRContext ctx)
@@ -82,7 +82,7 @@ namespace ECRData
             VideoFtp = bool.TryParse(General.GetSetting("Config", "VideoFtp", ini, ""), out b) && b;
             VideoFtpAddress = General.GetSetting("Config", "VideoFtpAddr", ini, "");
             VideoFtpUser = General.GetSetting("Config", "VideoFtpUser", ini, "");
-            //parola e salvata criptata, in hexa (vezi ucConfig.btSave_Click)
+            //the password is saved encrypted, in hex (see ucConfig.btSave_Click)
             string s = General.GetSetting("Config", "VideoFtpPwd", ini, "");
             if (s.Length > 0)
             {
@@ -106,14 +106,14 @@ namespace ECRData
             Opened = false;
         }
 
-        /// <summary>Scrie antetul criptat in fisierul pfile (null = fisierul master).</summary>
+        /// <summary>Writes the encrypted header to the file pfile (null = the master file).</summary>
         public void SaveHeader(string pfile)
         {
             if (pfile == null) pfile = filepath;
             File.WriteAllBytes(pfile, Protect.EncryptStringToBytes_Aes(JsonConvert.SerializeObject(this), key, typeof(File).ToString()));
         }
 
-        /// <summary>Userul logat devine userul casei.</summary>
+        /// <summary>The logged-in user becomes the register's user.</summary>
         public void SetUserCasa()
         {
             if (ecrcontext.User == null || ecrcontext.User.UserName == UserName) return;
@@ -149,7 +149,7 @@ namespace ECRData
             NrRamase = original.NrRamase;
         }
 
-        /// <summary>Verifica seria si codul de acces la API si transmite biletele ramase (serverul le refuza cu serie gresita).</summary>
+        /// <summary>Checks the serial and access code with the API and uploads the remaining tickets (the server refuses them with a wrong serial).</summary>
         public void CheckCasa()
         {
             HttpApi h = new HttpApi();
@@ -164,15 +164,15 @@ namespace ECRData
         }
 
         /// <summary>
-        /// Scrie obiectul (BiletCasa, Cursa, RaportZ, CardScris, PozitieGPS) in jurnal, apoi transmite in fundal ce nu
-        /// e transmis. Rezultat: "" sau textul erorii de scriere.
+        /// Writes the object (BiletCasa, Cursa, RaportZ, CardScris, PozitieGPS) to the journal, then uploads in the
+        /// background what is not yet uploaded. Result: "" or the text of the write error.
         /// </summary>
         public string SaveObject(object ob, bool pconfirm, bool pLock)
         {
             string s;
             lock (scriere)
             {
-                //jurnalul transmis complet (byte0=1) ramane ca arhiva; se incepe altul, unde obiectul se scrie la sfarsit
+                //a fully uploaded journal (byte0=1) stays as an archive; a new one is started, and the object is written at its end
                 if (jurnal.byte0 == 1)
                 {
                     s = JurnalNou();
@@ -181,7 +181,7 @@ namespace ECRData
                 }
                 else if (ob is BiletCasa && ((BiletCasa)ob).Position >= 0 && jurnal.GetData() == "")
                 {
-                    //un bilet rescris pastreaza starea din fisier: daca a fost transmis, nu se mai transmite
+                    //a rewritten ticket keeps its state from the file: if it was uploaded, it is not uploaded again
                     BiletCasa b0 = jurnal.Objects.OfType<BiletCasa>().FirstOrDefault(x => x.Position == ((BiletCasa)ob).Position);
                     if (b0 != null) ((BiletCasa)ob).Byte1 = b0.Byte1;
                 }
@@ -197,8 +197,8 @@ namespace ECRData
         }
 
         /// <summary>
-        /// Transmite biletele confirmate si netransmise (Byte1 = 0) si le marcheaza in jurnal; NrRamase = cate raman.
-        /// Cand nu mai e nimic de transmis si ultimul bilet e inchis de un raport Z, jurnalul e marcat transmis.
+        /// Uploads the confirmed tickets not yet uploaded (Byte1 = 0) and marks them in the journal; NrRamase = how many
+        /// remain. When nothing is left to upload and the last ticket is closed by a Z report, the journal is marked uploaded.
         /// </summary>
         private void Trimite()
         {
@@ -245,7 +245,7 @@ namespace ECRData
             };
         }
 
-        /// <summary>Muta jurnalul in arhiva datelog_*.log (se pastreaza ultimele NrFisiere) si creeaza unul nou.</summary>
+        /// <summary>Moves the journal to the archive datelog_*.log (the last NrFisiere are kept) and creates a new one.</summary>
         private string JurnalNou()
         {
             lock (jurnal.ExcAccess)

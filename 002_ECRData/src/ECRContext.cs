@@ -12,8 +12,8 @@ using Newtonsoft.Json.Linq;
 namespace ECRData
 {
     /// <summary>
-    /// Contextul de date al programelor: online datele unei firme prin web API, offline aceleasi colectii in memorie
-    /// si in fisierul local (XML); pe tableta userul, fisierul master si lista de carduri.
+    /// The programs' data context: online one company's data through the web API, offline the same collections in
+    /// memory and in the local (XML) file; on the tablet the user, the master file and the card list.
     /// </summary>
     public class ECRContext : INotifyPropertyChanged
     {
@@ -25,7 +25,7 @@ namespace ECRData
 
         public ECRContext()
         {
-            // tableta nu seteaza adresa: porneste de la adresa de productie (App.prodApi)
+            // the tablet never sets the address: it starts at the production address (App.prodApi)
             UriApi = "http://cloud.cashregister.example/cashregister/api/transportation/";
             User = new User();
             MasterFile = new DatabaseMaster();
@@ -69,12 +69,12 @@ namespace ECRData
             private set { mCarduri = value; OnPropertyChanged("Carduri"); }
         }
 
-        /// <summary>True cat timp se incarca antetul/subsolul: schimbarea nu e a userului.</summary>
+        /// <summary>True while the header/footer is being loaded: the change is not the user's.</summary>
         public bool IniAlteSetari { get; set; }
         public string Antet { get { return mAntet; } set { mAntet = value; OnPropertyChanged("Antet"); AlteSetariChanged(); } }
         public string Subsol { get { return mSubsol; } set { mSubsol = value; OnPropertyChanged("Subsol"); AlteSetariChanged(); } }
 
-        /// <summary>Offline: datele s-au schimbat fata de fisier.</summary>
+        /// <summary>Offline: the data has changed since the file was read or saved.</summary>
         public bool FileChanged
         {
             get { return mFileChanged; }
@@ -90,7 +90,7 @@ namespace ECRData
                 FileChanged = true;
         }
 
-        /// <summary>Apel web API (data null = GET); un raspuns "eroare..." se arunca.</summary>
+        /// <summary>Web API call (data null = GET); an "eroare..." reply is thrown.</summary>
         private string Api(string func, string data, params string[] param)
         {
             HttpApi api = new HttpApi();
@@ -102,20 +102,20 @@ namespace ECRData
             return ret;
         }
 
-        #region firme
+        #region companies
         public List<Firma> ListaFirme(string firme)
         {
             return JsonConvert.DeserializeObject<List<Firma>>(Api("ListaFirme", null, "pfirme", firme));
         }
 
-        /// <summary>Firma aleasa in manager: incarca colectiile ei.</summary>
+        /// <summary>The company chosen in the manager: loads its collections.</summary>
         public void SetFirma(int idFirma)
         {
             Incarca(JObject.Parse(Api("GetDateFirma", null, "idFirma", idFirma.ToString())));
             IdFirma = idFirma;
         }
 
-        /// <summary>Datele casei (seria si codul de acces din MasterFile), dupa verificarea ei.</summary>
+        /// <summary>The register's data (serial and access code from MasterFile), once the server has checked them.</summary>
         public void GetData(bool force, int mode)
         {
             JObject o = JObject.Parse(Api("GetData", null, "serie", MasterFile.SerieCasa, "pwd", MasterFile.AccessCode));
@@ -168,8 +168,8 @@ namespace ECRData
         }
         #endregion
 
-        #region case de marcat
-        /// <summary>Traseele (in ordinea casei) si userii casei, ca obiectele din Trasee si Users.</summary>
+        #region registers
+        /// <summary>The register's routes (in the register's order) and users, as the objects already in Trasee and Users.</summary>
         public void GetCasaTraseeUsers(int idFirma, int idCasa, ref ObservableCollection<Traseu> trasee, ref ObservableCollection<User> users)
         {
             string[] p = Api("GetCasaTraseeUsers", null, "idFirma", idFirma.ToString(), "idcasa", idCasa.ToString()).Split(new string[] { "##" }, StringSplitOptions.None);
@@ -200,7 +200,7 @@ namespace ECRData
             Api("UploadCasaMarcatUsers", users, "idFirma", idFirma.ToString(), "idcasa", idCasa.ToString());
         }
 
-        /// <summary>Salvarea arunca eroarea; stergerea intoarce "" sau textul erorii.</summary>
+        /// <summary>A save throws the error; a delete returns "" or the error text.</summary>
         public string SaveCasaMarcat(CasaMarcat cm, bool delete)
         {
             try
@@ -217,8 +217,8 @@ namespace ECRData
         }
         #endregion
 
-        #region useri, trasee, localitati
-        /// <summary>Salvarea arunca eroarea; stergerea intoarce "" sau textul erorii.</summary>
+        #region users, routes, localities
+        /// <summary>A save throws the error; a delete returns "" or the error text.</summary>
         public string SaveUser(User u, bool delete)
         {
             try
@@ -252,13 +252,21 @@ namespace ECRData
         }
         #endregion
 
-        #region carduri
+        #region cards
         public void GetListaCarduri()
         {
-            Carduri = JsonConvert.DeserializeObject<ObservableCollection<Card>>(Api("GetListaCarduri", null, "idFirma", CurrentIdFirma.ToString()));
+            ObservableCollection<Card> l = JsonConvert.DeserializeObject<ObservableCollection<Card>>(Api("GetListaCarduri", null, "idFirma", CurrentIdFirma.ToString()));
+            // Stored rows come without State and ObjectCollection.Add marks them Added: they are Unchanged.
+            foreach (Card c in l)
+            {
+                foreach (Card2 c2 in c.Carduri) c2.State = ObjectState.Unchanged;
+                foreach (Abonament a in c.Abonamente) a.State = ObjectState.Unchanged;
+            }
+            // ucListaCarduri binds the list once: a reload refills it.
+            if (Carduri == null) Carduri = l; else Umple(Carduri, l);
         }
 
-        /// <summary>Cardul de pe server cu cardul fizic idCard (Carduri[0]); null daca nu exista.</summary>
+        /// <summary>The server's card holding the physical card idCard (Carduri[0]); null when there is none.</summary>
         public Card Card2Info(int idCard)
         {
             string ret = Api("Card2Info", null, "idFirma", CurrentIdFirma.ToString(), "idCard", idCard.ToString());
@@ -266,15 +274,15 @@ namespace ECRData
             return JsonConvert.DeserializeObject<Card>(ret);
         }
 
-        /// <summary>Trimite cardul cu randurile schimbate; intoarce cardul salvat (Id-urile noi).</summary>
+        /// <summary>Sends the card with its changed rows; returns the saved card (with the new Ids).</summary>
         public Card SaveCard(Card card)
         {
             return JsonConvert.DeserializeObject<Card>(Api("SaveCard", JsonConvert.SerializeObject(card), "idFirma", CurrentIdFirma.ToString()));
         }
         #endregion
 
-        #region fisierul local (offline)
-        /// <summary>Continutul fisierului local (ex. setup.xml).</summary>
+        #region local file (offline)
+        /// <summary>The content of the local file (e.g. setup.xml).</summary>
         [XmlRoot("ECRManager")]
         public class FisierDate
         {

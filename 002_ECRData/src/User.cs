@@ -26,7 +26,7 @@ namespace ECRData
         bool mCasier;
         bool mAdmin;
         bool mDispecer;
-        bool mActiv;
+        bool mActiv = true;
         int? mIdCasa;
         int? mIdUserCasa;
 

@@ -125,7 +125,11 @@ namespace ECRNetManager
                 if (idFirma.HasValue)
                     traseul.ECRContext.SaveTraseu(traseul, idFirma.Value, false, false);
                 if (!traseul.ECRContext.Trasee.Contains(traseul))
+                {
+                    // Offline a new route gets the next free Id, as a new town does.
+                    if (!idFirma.HasValue) traseul.Id = traseul.ECRContext.Trasee.Select(x => x.Id).DefaultIfEmpty(0).Max() + 1;
                     traseul.ECRContext.Trasee.Add(traseul);
+                }
                 Mouse.OverrideCursor = null;
             }
             catch (Exception ex)
@@ -175,7 +179,7 @@ namespace ECRNetManager
             Localitate loc = (Localitate)e.NewItem;
             loc.ECRContext = traseul.ECRContext;
             if (!idFirma.HasValue)
-                loc.Id = traseul.ECRContext.Localitati.Max(x => x.Id) + 1;
+                loc.Id = traseul.ECRContext.Localitati.Select(x => x.Id).DefaultIfEmpty(0).Max() + 1;
         }
 
         private void btLocAdauga_Click(object sender, RoutedEventArgs e)

@@ -260,7 +260,7 @@ public static partial class Api
     {
         int i = l.FindIndex(x => x.Id == r.Id && alFirmei(x));
         if (r.Id != 0 && i < 0) throw new Exception("inregistrarea " + r.Id + " nu exista");
-        if (c.QBool("pdelete")) l.RemoveAt(i);
+        if (c.QBool("pdelete")) { if (i >= 0) l.RemoveAt(i); }
         else if (r.Id == 0) { r.Id = Db.IdNou(l); l.Add(r); }
         else l[i] = r;
         c.Db.Save();
@@ -280,6 +280,7 @@ public static partial class Api
         int idFirma = c.IdFirma();
         var t = c.Json<Traseu>();
         t.IdFirma = idFirma;
+        t.Ordine = c.Db.Trasee.FirstOrDefault(x => x.Id == t.Id && x.IdFirma == idFirma)?.Ordine ?? 0; // the client does not know it
         return Salveaza(c, c.Db.Trasee, t, x => x.IdFirma == idFirma);
     }
 

@@ -124,6 +124,9 @@ public sealed class ContextTests : IClassFixture<ApiServerFixture>
         Assert.Equal(new[] { op.Trasee.Single(x => x.Id == t3.Id), op.Trasee.Single(x => x.Id == t1.Id) }, trasee);
         Assert.Equal(new[] { op.Users.Single(x => x.Id == u2.Id), op.Users.Single(x => x.Id == u1.Id) }, users);
         Assert.Equal(new int?[] { null, 2 }, users.Select(u => u.IdUserCasa));
+        op.SaveTraseu(trasee[1], a, false, false);
+        op.GetCasaTraseeUsers(a, cm.Id, ref trasee, ref users);
+        Assert.Equal(new[] { t3.Id, t1.Id }, trasee.Select(t => t.Id));
         Assert.Equal(new int?[] { cm.Id, null, cm.Id }, op.Trasee.Select(t => t.IdCasa));
         Assert.Equal("3", Apel(op, "GetNrLocCasa", null, "idFirma", a, "idcasa", cm.Id));
 
@@ -203,6 +206,10 @@ public sealed class ContextTests : IClassFixture<ApiServerFixture>
         op.SetFirma(1);
         op.GetListaCarduri();
         Assert.Equal(2, Assert.Single(op.Carduri).Carduri.Count);
+        var lista = op.Carduri;
+        op.GetListaCarduri();
+        Assert.Same(lista, op.Carduri);
+        Assert.All(op.Carduri[0].Carduri, x => Assert.Equal(ObjectState.Unchanged, x.State));
         var c = op.Card2Info(71);
         Assert.Equal(7, c.Id);
         Assert.True(Assert.Single(c.Carduri).Anulat);
