@@ -7,6 +7,9 @@ using ECRData;
 using Microsoft.AspNetCore.Builder;
 using Newtonsoft.Json.Linq;
 
+// The tests share the program folder's ini, master file and journal: they run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ECRTests;
 
 /// <summary>The web-API stand-in (stubs/EcrApiServer) in-process on a free loopback port, on a data file made
