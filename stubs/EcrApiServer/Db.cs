@@ -1,3 +1,4 @@
+// Part of the stand-in for the company web API (stubs/EcrApiServer), not the real service.
 using System.Runtime.Serialization;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
