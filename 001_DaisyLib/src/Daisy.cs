@@ -145,7 +145,7 @@ namespace DaisyLib
         /// <summary>
         /// Checksum for outgoing frames. It sums bytes 1 through Length-6, which is the length byte
         /// up to and including the 0x05 byte, and skips SOH. Each hex digit of the sum is written
-        /// as digit+48, right-aligned in four bytes. Example: a sum of 0x1A3B gives 49, 58, 51, 59.
+        /// as digit+48, right-aligned in four bytes, a short sum led by '0' (48): 0xA3B gives 48, 58, 51, 59.
         /// </summary>
         private byte[] BCC(ref byte[] B)
         {
@@ -161,7 +161,7 @@ namespace DaisyLib
                 XOR += B[i];
             }
             HX = Conversion.Hex(XOR);
-            retBCC = new byte[4];
+            retBCC = new byte[] { 48, 48, 48, 48 };
             // Digits are taken from the right so that retBCC[3] always holds the least significant
             // nibble.
             for (int i = 0; i <= Strings.Len(HX) - 1; i++)

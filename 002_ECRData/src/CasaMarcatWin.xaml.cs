@@ -301,6 +301,7 @@ namespace ECRData
         {
             ConfigWin cow = new ConfigWin();
             cow.DataContext = ECRContext.MasterFile;
+            cow.Config.CardNfc = cardNfc;
             cow.ShowDialog();
             casa.UpdateCasa();
         }

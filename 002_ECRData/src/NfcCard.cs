@@ -1931,7 +1931,7 @@ namespace ECRData
             }
 
             n = buf[i] + buf[i + 1] * 256;
-            if (buf[i + 2] != 0xFF && buf[i + 3] != 0xFF)
+            if (buf[i + 2] != 0xFF || buf[i + 3] != 0xFF)
                 a.NrCal = buf[i + 2] + (buf[i + 3] * 256);
             else
                 a.NrCal = -1;

@@ -134,7 +134,7 @@ namespace ECRData
                 else Mesaj("Casa de marcat: " + er);
             }
             Cursa cu = dbmaster.Jurnal == null ? null : dbmaster.Jurnal.LastCursa;
-            if (CursaCur == null && cu != null && !cu.Inchisa)
+            if (CursaCur == null && cu != null && cu.Saved && !cu.Inchisa)
             {
                 CursaCur = cu;
                 traseu = ctx.Trasee.FirstOrDefault(x => x.Id == cu.IdTras);

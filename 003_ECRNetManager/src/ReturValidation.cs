@@ -35,7 +35,7 @@ namespace ECRNetManager
 
             Traseu tr = gr.DataContext as Traseu;
 
-            // Unchecking clears the outbound link and saves only when a link existed.
+            // Unchecking clears the outbound link; only when a link existed is it saved (offline: file marked changed).
             if (!(bool)value)
             {
                 if (tr.IdTur != null)
@@ -43,6 +43,7 @@ namespace ECRNetManager
                     tr.IdTur = null;
                     tr.Retur = false;
                     if ((ucc != null) && (ucc.Firma != null)) return SaveTraseu(tr, ucc.Firma.Id);
+                    TraseuWin.SetFileChanged();
                 }
                 return ValidationResult.ValidResult;
             }

@@ -1,6 +1,7 @@
 // Stand-in for a Daisy fiscal printer (a device), not the printer itself. It opens one end of a
 // socat pseudo-terminal pair by path and answers the frames that 001_DaisyLib/src/Daisy.cs sends,
-// the way Daisy.cs reads them, from its own state. Amounts are kept in hundredths (bani).
+// the way Daisy.cs reads them, from its own state; like the printer it checks each frame's checksum.
+// Amounts are kept in hundredths (bani).
 using System.Globalization;
 using System.IO.Ports;
 using System.Text;
@@ -71,9 +72,11 @@ public class ImprimantaFiscala : IDisposable
             cadru.Add((byte)b);
             if (b != 3 || cadru[0] != 1 || cadru.Count < 10) continue;
             var f = cadru.ToArray();
-            var r = Raspunde(f[2], f[3], Encoding.UTF8.GetString(f, 4, f.Length - 10));
-            port.Write(r, 0, r.Length);
             cadru.Clear();
+            // A frame with a wrong checksum is refused with a lone NAK (0x15), on which the driver resends.
+            var r = f.AsSpan(f.Length - 5, 4).SequenceEqual(Bcc(f.Skip(1).Take(f.Length - 6)))
+                ? Raspunde(f[2], f[3], Encoding.UTF8.GetString(f, 4, f.Length - 10)) : new byte[] { 0x15 };
+            port.Write(r, 0, r.Length);
         }
     }
 
@@ -142,11 +145,14 @@ public class ImprimantaFiscala : IDisposable
         r.Add(4);
         r.AddRange(st);
         r.Add(5);
-        // Sum from the length byte through 0x05, four hex digits, each sent as digit + 48.
-        var crc = r.Skip(1).Sum(x => x).ToString("X4").Select(h => (byte)(Convert.ToInt32(h.ToString(), 16) + 48)).ToArray();
+        var crc = Bcc(r.Skip(1));
         if (CrcGresit) { crc[3] ^= 1; CrcGresit = false; }
         r.AddRange(crc);
         r.Add(3);
         return r.ToArray();
     }
+
+    /// <summary>Sum from the length byte through 0x05, four hex digits, each sent as digit + 48.</summary>
+    static byte[] Bcc(IEnumerable<byte> b) =>
+        b.Sum(x => x).ToString("X4").Select(h => (byte)(Convert.ToInt32(h.ToString(), 16) + 48)).ToArray();
 }

@@ -122,6 +122,15 @@ public class NfcCardTests : IDisposable
     }
 
     [Fact]
+    public void ParseBuffer_ReadsBackATripCountWithAnFFByte()
+    {
+        var c = new NfcCard { IdCard = 5, Nume = "Pop", NrImagini = 1, Abonament1 = new() { DeLa = new(2024, 3, 1), PanaLa = new(2024, 3, 31), NrCal = 255 } };
+        var r = new NfcCard();
+        r.ParseBuffer(c.WriteBuffer());
+        Assert.Equal(255, r.Abonament1.NrCal);
+    }
+
+    [Fact]
     public void ReadCard_RefusesAnotherCompanysCard_NoOwnCif_AndAWrongSectorKey()
     {
         var c = Porneste("12345678", CardGol());
