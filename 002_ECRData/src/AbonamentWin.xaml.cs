@@ -100,9 +100,7 @@ namespace ECRData
                     ls.Add((t == null ? ta.Id.ToString() : t.Denumire) + ": " + (p == null ? "-" : p.Denumire) + " - " + (s == null ? "-" : s.Denumire)
                         + (ta.Pret.HasValue ? "  " + ta.Pret.Value.ToString("0.00") : ""));
                 }
-                tbkZile.Text = "luc: " + CasaMarcatReguli.ZileCalatorie(a);
             }
-            else tbkZile.Text = "";
             lstTrasee.ItemsSource = ls;
         }
 

@@ -90,7 +90,7 @@ namespace ECRData
         /// The travel days of the subscription: every day of its period and of its second period,
         /// Saturdays and Sundays only with SaDu.
         /// </summary>
-        public static int ZileCalatorie(Abonament abo)
+        private static int ZileCalatorie(Abonament abo)
         {
             int n = Zile(abo.DeLa, abo.PanaLa, abo.SaDu);
             if (abo.Perioada2 && abo.DeLa2.HasValue && abo.PanaLa2.HasValue)

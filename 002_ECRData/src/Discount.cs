@@ -1,6 +1,3 @@
-using System.Xml.Serialization;
-using Newtonsoft.Json;
-
 namespace ECRData
 {
     /// <summary>
@@ -21,13 +18,7 @@ namespace ECRData
     public class Discount
     {
         public Discount() { }
-        public Discount(ECRContext ctx)
-        {
-            ECRContext = ctx;
-        }
-
-        [JsonIgnore, XmlIgnore]
-        public ECRContext ECRContext { get; set; }
+        public Discount(ECRContext ctx) { }
         public string Denumire { get; set; }
         public decimal Value { get; set; }
         public DiscountVisibility DiscountVisible { get; set; }

@@ -697,7 +697,6 @@ namespace ECRData
             Dispatcher.BeginInvoke(new Action(() =>
             {
                 gpsFix = fix;
-                tbkGPS.Text = fix ? string.Format(CultureInfo.InvariantCulture, "GPS {0:0.00000} {1:0.00000}", lat, lon) : "GPS -";
                 if (GPSStateChanged != null) GPSStateChanged(fix, lat, lon);
             }));
         }

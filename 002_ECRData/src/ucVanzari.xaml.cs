@@ -19,20 +19,17 @@ namespace ECRData
         /// </summary>
         public class Vanzare
         {
-            public int Id { get; set; }
             public string SerieCasa { get; set; }
             public string NrAuto { get; set; }
             public int IdSofer { get; set; }
             public DateTime DataOra { get; set; }
             public int TipBilet { get; set; }
             public int NrZ { get; set; }
-            public int NrBilet { get; set; }
             public int IdTras { get; set; }
             public int IdPlec { get; set; }
             public int IdSos { get; set; }
             public string OraPlecCursa { get; set; }
             public decimal Pret { get; set; }
-            public decimal Discount { get; set; }
             public string DiscountNume { get; set; }
             public decimal Incasat { get; set; }
             public int? IdAbo { get; set; }
@@ -84,11 +81,6 @@ namespace ECRData
             filtru.Visibility = Visibility.Collapsed;
         }
 
-        private void btRefresh_Click(object sender, RoutedEventArgs e)
-        {
-            Incarca();
-        }
-
         /// <summary>
         /// Reads the rows of filtru.SqlFilter; a chosen route brings its return leg too, and the
         /// category (the ticket type) is chosen here, as the web API filter has no key for it.
@@ -97,10 +89,8 @@ namespace ECRData
         {
             ECRContext ctx = ECRContext;
             gridVanzari.ItemsSource = null;
-            tbkTotal.Text = "";
             if (ctx == null || !ctx.IdFirma.HasValue) return;
             string f = filtru.SqlFilter;
-            tbkFiltru.Text = (f + (string.IsNullOrWhiteSpace(filtru.Categorie) ? "" : ";Categorie=" + filtru.Categorie)).Trim(';');
             try
             {
                 Mouse.OverrideCursor = Cursors.Wait;
@@ -121,7 +111,6 @@ namespace ECRData
                 }
                 lv = lv.OrderBy(v => v.DataOra).ToList();
                 gridVanzari.ItemsSource = lv;
-                tbkTotal.Text = lv.Count + " bilete, incasat " + lv.Sum(v => v.Incasat).ToString("0.00");
             }
             catch (Exception ex)
             {

@@ -177,7 +177,6 @@ namespace ECRNetManager
         private void gridLocalitati_InitializingNewItem(object sender, InitializingNewItemEventArgs e)
         {
             Localitate loc = (Localitate)e.NewItem;
-            loc.ECRContext = traseul.ECRContext;
             if (!idFirma.HasValue)
                 loc.Id = traseul.ECRContext.Localitati.Select(x => x.Id).DefaultIfEmpty(0).Max() + 1;
         }

@@ -205,11 +205,6 @@ namespace ECRNetManager
             Save(false);
         }
 
-        private void btSalveazaCa_Click(object sender, RoutedEventArgs e)
-        {
-            Save(true);
-        }
-
         /// <summary>
         /// Writes the offline file. alt asks for a new name; a file never saved asks anyway.
         /// Returns false when the user cancels or the write fails.

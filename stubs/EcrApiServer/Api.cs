@@ -24,7 +24,7 @@ public static partial class Api
         if (!conturi.Any(u => c.Db.Firme.Any(f => f.Id == u.IdFirma && new[] { f.Denumire, f.dbname, f.CF }.Any(n => string.Equals(n, firma, StringComparison.OrdinalIgnoreCase)))))
             throw new Exception("user, parola sau firma gresita");
         string t = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
-        c.Db.Sesiuni[t] = new Sesiune { UserName = user, Conturi = conturi };
+        c.Db.Sesiuni[t] = new Sesiune { Conturi = conturi };
         return "token{" + t + "}\r\n" + string.Join("\r\n", conturi.Select(u => $"IdFirma={u.IdFirma};IdUser={u.Id};Admin={(u.Admin ? 1 : 0)}"));
     }
 
@@ -37,7 +37,7 @@ public static partial class Api
         var u = c.Db.Useri.FirstOrDefault(u => u.Activ && string.Equals(u.UserName, user, StringComparison.OrdinalIgnoreCase) && (u.Pwd ?? "") == pwd)
             ?? throw new Exception("user sau parola gresita");
         string t = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
-        c.Db.Sesiuni[t] = new Sesiune { UserName = u.UserName, Conturi = { u } };
+        c.Db.Sesiuni[t] = new Sesiune { Conturi = { u } };
         var j = JObject.FromObject(u);
         j.Remove("Pwd");
         return "token{" + t + "}\r\n" + j.ToString(Formatting.None);
@@ -244,7 +244,6 @@ public static partial class Api
         return J(new
         {
             IdFirma = f.Id,
-            IdCasa = cm.Id,
             Trasee = c.Db.Trasee.Where(t => t.IdCasa == cm.Id).OrderBy(t => t.Ordine),
             Users = c.Db.Useri.Where(u => u.IdCasa == cm.Id),
             Localitati = c.Db.Localitati.Where(l => l.IdFirma == f.Id),

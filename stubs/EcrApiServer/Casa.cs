@@ -20,7 +20,6 @@ public class Vanzare : Rand
     public DateTime DataOra { get; set; }
     public int TipBilet { get; set; }
     public int NrZ { get; set; }
-    public int NrBilet { get; set; }
     public int IdTras { get; set; }
     public int IdPlec { get; set; }
     public int IdSos { get; set; }
@@ -29,10 +28,7 @@ public class Vanzare : Rand
     public decimal Discount { get; set; }
     public string DiscountNume { get; set; }
     public decimal Incasat { get; set; }
-    public decimal TVACota { get; set; }
-    public decimal TVAValoare { get; set; }
     public int? IdAbo { get; set; }
-    public int TipPlata { get; set; }
 }
 
 public static partial class Api

@@ -106,7 +106,6 @@ public class Card : Rand
 /// <summary>A login: the companies the user may use.</summary>
 public class Sesiune
 {
-    public string UserName;
     public List<Utilizator> Conturi = new();
     public bool Operator => Conturi.Any(u => u.IdFirma == 1);
 }

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
-using ECRData;
 using Newtonsoft.Json;
 
 namespace ECRData.Abonamente {
