@@ -51,17 +51,9 @@ namespace ECRNetManager
 
         private void GetAppVersion()
         {
-            Version version;
             // A ClickOnce install reports its deployment version; a plain run falls back to the
             // entry assembly version.
-            if (System.Deployment.Application.ApplicationDeployment.IsNetworkDeployed)
-                version = System.Deployment.Application.ApplicationDeployment.CurrentDeployment.CurrentVersion;
-            else
-            {
-                Assembly asm = Assembly.GetEntryAssembly();
-                version = (Version)asm.GetName().Version;
-            }
-            sversion = version.Major + "." + version.Minor + "." + version.Build + "." + version.Revision;
+            sversion = General.AppVersion;
         }
 
         private void UcConfig_FileSaved()
