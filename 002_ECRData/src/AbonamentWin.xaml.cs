@@ -213,11 +213,18 @@ namespace ECRData
         }
 
         /// <summary>
-        /// The new subscription's receipt first (at a register, before anything else, so a failed
+        /// A holder without a physical card first takes the blank card on the reader (EmiteCardNou).
+        /// Then the new subscription's receipt (at a register, before anything else, so a failed
         /// receipt changes nothing), then the card to the web API, then the card written.
         /// </summary>
         private string Salveaza()
         {
+            // Also again when the blank card's write failed after its row was saved.
+            if (CardNfc != null && CardNfc.CardNou && (card.Carduri.Count == 0 || IdCard2 <= 0 || CardNfc.IdCard == IdCard2))
+            {
+                string en = EmiteCardNou();
+                if (!string.IsNullOrEmpty(en) || aboNou == null) return en;
+            }
             if (card.Carduri.Count == 0) return "Lipseste cardul fizic";
             bool scrie = CardNfc != null && CardNfc.CardPrezent && !CardNfc.CardNou && CardNfc.IdCard == IdCard2;
             Abonament a = aboNou;
@@ -238,6 +245,24 @@ namespace ECRData
                 }
             }
 
+            SalveazaCard();
+            aboNou = null;
+
+            if (!scrie) return CardNfc == null ? "" : "Cardul nu este pe cititor: abonamentul nu a fost scris pe card";
+            DateTime deLa;
+            string ew = CardNfc.WriteCard(true, 0, 0, ImagineCard(out deLa), true);
+            if (!string.IsNullOrWhiteSpace(ew)) return ew;
+            if (CasaDeMarcat != null) ew = CasaDeMarcat.ScrisCard(bilc, IdCard2, deLa);
+            bilc = null;
+            return ew;
+        }
+
+        /// <summary>
+        /// Sends the card with its changed rows to the web API (ECRContext.SaveCard) and takes back
+        /// the ids the server gave; a new holder joins the card list.
+        /// </summary>
+        private void SalveazaCard()
+        {
             bool nou = card.Id <= 0;
             Card tosave = new Card();
             tosave.CopyFrom(card, true);
@@ -248,15 +273,37 @@ namespace ECRData
                 Added = true;
                 if (ecrcontext.Carduri != null) ecrcontext.Carduri.Add(card);
             }
-            aboNou = null;
+        }
 
-            if (!scrie) return CardNfc == null ? "" : "Cardul nu este pe cititor: abonamentul nu a fost scris pe card";
-            DateTime deLa;
-            string ew = CardNfc.WriteCard(true, 0, 0, ImagineCard(out deLa), true);
-            if (!string.IsNullOrWhiteSpace(ew)) return ew;
-            if (CasaDeMarcat != null) ew = CasaDeMarcat.ScrisCard(bilc, IdCard2, deLa);
-            bilc = null;
-            return ew;
+        /// <summary>
+        /// Issues the blank card on the reader to the holder: the holder is saved with a new physical
+        /// card row (Added: the server gives it its Id and Serie), then the card is written with that
+        /// Id and the holder's data, so that it reads back as this holder. The new subscription is
+        /// left out of both and goes on the card afterwards, as on any card.
+        /// </summary>
+        private string EmiteCardNou()
+        {
+            if (aboNou != null) card.Abonamente.Remove(aboNou);
+            try
+            {
+                if (IdCard2 <= 0)
+                {
+                    if (card.Carduri.Count == 0) card.Carduri.Add(new Card2(card));
+                    SalveazaCard();
+                }
+                DateTime deLa;
+                CardNfc.ParseBuffer(ImagineCard(out deLa));
+                return CardNfc.WriteCard();
+            }
+            finally
+            {
+                if (aboNou != null)
+                {
+                    aboNou.IdCard2 = IdCard2;
+                    card.Abonamente.Add(aboNou);
+                    lstAbo.SelectedItem = aboNou;
+                }
+            }
         }
 
         /// <summary>
@@ -312,6 +359,7 @@ namespace ECRData
         {
             NfcCard c = new NfcCard();
             lock (CardNfc.LockObject) c.CopyFrom(CardNfc);
+            c.IdCard = IdCard2;
             c.Nume = card.Nume;
             c.Prenume = card.Prenume;
             c.CarteId = card.CI;

@@ -372,8 +372,9 @@ namespace ECRData
                 if (valid)
                     imgname = "bulletOk.png";
                 else imgname = "bulletRed.png";
-                // The relative URI is resolved against the application. A failed load is
-                // swallowed, and the indicator is still made visible.
+                // The relative URI is resolved against the window's XAML
+                // (ECRData;component/src/casamarcatwin.xaml), so the images are ECRData's own
+                // resources at src/image/. A failed load is swallowed, and the indicator is still made visible.
                 bmp.UriSource = new Uri("image/" + imgname, UriKind.Relative);
                 bmp.EndInit();
                 imgCardPrezent.Source = bmp;

@@ -75,6 +75,11 @@ namespace ECRData {
 				Abonament.NrZile = (Abonament.PanaLa - Abonament.DeLa).Days + 1;
 				Abonament.CheckDate(this);
 			}
+			if(Abonament.Error == null) SetPret();
+		}
+
+		private void cmbNrCalZiTras_SourceUpdated(object sender, System.Windows.Data.DataTransferEventArgs e) {
+			if(Abonament != null && Abonament.Error == null) SetPret();
 		}
 
 		private void chkIntegral_Click(object sender, RoutedEventArgs e) {
@@ -300,6 +305,7 @@ namespace ECRData {
 			if(WrapperCardAbo == null || WrapperCardAbo.Abonament == null) return ValidationResult.ValidResult;
 			ECRData.Abonamente.Abonament abo = WrapperCardAbo.Abonament;
 			abo.CheckDate(WrapperCardAbo.UcAbonament);
+			if(abo.Error == null) WrapperCardAbo.SetPret();
 			return ValidationResult.ValidResult;
 		}
 	}
@@ -311,6 +317,7 @@ namespace ECRData {
 			if(WrapperCardAbo == null || WrapperCardAbo.Abonament == null) return ValidationResult.ValidResult;
 			ECRData.Abonamente.Abonament abo = WrapperCardAbo.Abonament;
 			abo.CheckDate(WrapperCardAbo.UcAbonament);
+			if(abo.Error == null) WrapperCardAbo.SetPret();
 			return ValidationResult.ValidResult;
 		}
 	}

@@ -518,7 +518,7 @@ namespace ECRData
 
         /// <summary>
         /// Validates the card's subscription on the trip's route: a ValidareAbonament record in the
-        /// journal (refused ones with the reason in CardInvalid), one more trip counted on the card.
+        /// journal (refused ones with the reason in CardInvalid), one more trip counted on a card in the newer layout.
         /// A failed card write is repeated through ValidareRepetare and ends in RepetareValidareOK.
         /// </summary>
         private void ValideazaCard(NfcCard c)
@@ -548,9 +548,13 @@ namespace ECRData
             lock (c.LockObject)
             {
                 ab.NrCalEf++;
-                c.WriteNrCalEf(ab == c.Abonament1 ? 0 : 1, ab.NrCalEf);
                 c.LastDateValidate = DateTime.Today;
-                c.WriteLastDateValidate();
+                // The older card layout keeps neither value: its holder's name starts at byte 9.
+                if (!c.VersiuneIxlevikQuavoto)
+                {
+                    c.WriteNrCalEf(ab == c.Abonament1 ? 0 : 1, ab.NrCalEf);
+                    c.WriteLastDateValidate();
+                }
                 bil.DumpCard = Hex(c.DataBuffer);
             }
             // Saved before the write, so a write that never ends is still in the journal.

@@ -31,23 +31,23 @@ namespace ECRData.Abonamente {
         #region Perioada
         public DateTime DeLa {
             get { return mDeLa; }
-            set { mDeLa = value; OnPropertyChanged("DeLa"); }
+            set { mDeLa = value; OnPropertyChanged("DeLa"); OnPropertyChanged("Text"); }
         }
         public DateTime PanaLa {
             get { return mPanaLa; }
-            set { mPanaLa = value; OnPropertyChanged("PanaLa"); }
+            set { mPanaLa = value; OnPropertyChanged("PanaLa"); OnPropertyChanged("Text"); }
         }
         public DateTime? DeLa2 {
             get { return mDeLa2; }
-            set { mDeLa2 = value; OnPropertyChanged("DeLa2"); }
+            set { mDeLa2 = value; OnPropertyChanged("DeLa2"); OnPropertyChanged("Text"); }
         }
         public DateTime? PanaLa2 {
             get { return mPanaLa2; }
-            set { mPanaLa2 = value; OnPropertyChanged("PanaLa2"); }
+            set { mPanaLa2 = value; OnPropertyChanged("PanaLa2"); OnPropertyChanged("Text"); }
         }
         public bool Perioada2 {
             get { return mPerioada2; }
-            set { mPerioada2 = value; OnPropertyChanged("Perioada2"); }
+            set { mPerioada2 = value; OnPropertyChanged("Perioada2"); OnPropertyChanged("Text"); }
         }
         /// <summary>
         /// The days of both periods, counting both ends.
