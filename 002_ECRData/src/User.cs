@@ -121,7 +121,7 @@ namespace ECRData
         public string token { get; set; }
 
         /// <summary>
-        /// Logs the register's user in with UserName and Pwd (LoginCasa in notes/api-contract.md):
+        /// Logs the register's user in with UserName and Pwd (the web API's LoginCasa):
         /// on success token is set and the user's row is read from the reply. Raises LoginReady.
         /// </summary>
         public void BackgroundLogin(string uriApi)

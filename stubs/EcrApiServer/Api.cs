@@ -188,6 +188,13 @@ public static partial class Api
         var cm = c.Json<Casa>();
         if (!c.QBool("pdelete") && c.Db.Case.Any(x => x.Id != cm.Id && string.Equals(x.Serie, cm.Serie, StringComparison.OrdinalIgnoreCase)))
             throw new Exception("exista deja o casa cu seria " + cm.Serie);
+        // A register deleted or moved to another company (or freed) leaves its routes and users free.
+        var veche = c.Db.Case.FirstOrDefault(x => x.Id == cm.Id);
+        if (veche != null && (c.QBool("pdelete") || veche.IdFirma != cm.IdFirma))
+        {
+            foreach (var t in c.Db.Trasee.Where(t => t.IdCasa == cm.Id)) t.IdCasa = null;
+            foreach (var u in c.Db.Useri.Where(u => u.IdCasa == cm.Id)) { u.IdCasa = null; u.IdUserCasa = null; }
+        }
         return Salveaza(c, c.Db.Case, cm, x => true);
     }
 

@@ -1,6 +1,5 @@
 // Part of the stand-in web API (stubs/EcrApiServer): the register's calls (check of its serial and access code,
-// upload of the tickets of its journal) and the sales rows the manager's reports tab reads. Shapes: notes in
-// api-contract.md ("The register's calls", "GetVanzari").
+// upload of the tickets of its journal) and the sales rows the manager's reports tab reads.
 using Newtonsoft.Json;
 
 namespace EcrApiServer;

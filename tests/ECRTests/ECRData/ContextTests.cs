@@ -107,6 +107,33 @@ public sealed class ContextTests : IClassFixture<ApiServerFixture>
     }
 
     [Fact]
+    public void SaveCasaMarcat_FreedAndGivenToAnotherCompany_LeavesItsRoutesAndUsersFree()
+    {
+        int a = FirmaNoua("Lambda"), b = FirmaNoua("Miu");
+        op.SetFirma(a);
+        Traseu t = Ruta(a, "L", Loc(a, "L1"), Loc(a, "L2"));
+        var u = Utilizator("lambda", "41");
+        var cm = Casa(a, "LM1");
+        op.UploadCasaMarcatTrasee(a, cm.Id, $"{t.Id}");
+        op.UploadCasaMarcatUsers(a, cm.Id, $"{u.Id}-1");
+
+        cm.IdFirma = null;
+        op.SaveCasaMarcat(cm, false);
+        cm.IdFirma = b;
+        op.SaveCasaMarcat(cm, false);
+        op.SetFirma(a);
+        Assert.Null(op.Trasee.Single(x => x.Id == t.Id).IdCasa);
+        var ul = op.Users.Single(x => x.Id == u.Id);
+        Assert.Equal(((int?)null, (int?)null), (ul.IdCasa, ul.IdUserCasa));
+
+        var tab = new ECRContext { UriApi = srv.UriApi };
+        tab.MasterFile.SerieCasa = "LM1";
+        tab.MasterFile.AccessCode = cm.Pwd;
+        tab.GetData(true, 2);
+        Assert.Equal((b, 0, 0), (tab.IdFirma, tab.Trasee.Count, tab.Users.Count));
+    }
+
+    [Fact]
     public void UploadCasaMarcat_AssignsRoutesInOrderAndUsersWithSlots()
     {
         int a = FirmaNoua("Epsilon");
