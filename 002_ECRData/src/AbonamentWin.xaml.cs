@@ -219,8 +219,9 @@ namespace ECRData
         /// </summary>
         private string Salveaza()
         {
-            // Also again when the blank card's write failed after its row was saved.
-            if (CardNfc != null && CardNfc.CardNou && (card.Carduri.Count == 0 || IdCard2 <= 0 || CardNfc.IdCard == IdCard2))
+            // A blank card and no saved physical card (IdCard2 is then the reader's), or the blank
+            // card's write failed after its row was saved.
+            if (CardNfc != null && CardNfc.CardNou && (IdCard2 <= 0 || CardNfc.IdCard == IdCard2))
             {
                 string en = EmiteCardNou();
                 if (!string.IsNullOrEmpty(en) || aboNou == null) return en;
