@@ -422,8 +422,9 @@ namespace DaisyLib
             {
                 ProjectData.SetProjectError(ex);
                 // Any exception, including a port that will not open or an index past the end of a
-                // short reply, is turned into text in er.
+                // short reply, is turned into text in er, and an open port is closed.
                 er = Information.Err().Description;
+                if (MyPort.IsOpen) MyPort.Close();
                 Information.Err().Clear();
 
             }
@@ -528,8 +529,8 @@ namespace DaisyLib
                     if ((StrRet[0] & 2) == 2) er = "Rulati Raport Z";
 
                 }
-                // If the reply was empty, er stays empty; the caller only sees that CoteTVA was
-                // not changed.
+                else
+                    er = "Eroare Comunicatie";
                 MyPort.Close();
                 MyPort = null;
             }
@@ -767,6 +768,8 @@ namespace DaisyLib
                     if ((StrRet[1] & 2) == 2) er = "Comanda Invalida";
 
                 }
+                else
+                    er = "Eroare Comunicatie";
                 MyPort.Close();
                 MyPort = null;
             }
@@ -774,6 +777,7 @@ namespace DaisyLib
             {
                 ProjectData.SetProjectError(ex);
                 er = Information.Err().Description;
+                if (MyPort.IsOpen) MyPort.Close();
                 Information.Err().Clear();
 
             }
@@ -908,6 +912,7 @@ namespace DaisyLib
             {
                 ProjectData.SetProjectError(ex);
                 er = Information.Err().Description;
+                if (MyPort.IsOpen) MyPort.Close();
                 Information.Err().Clear();
 
             }
@@ -1038,6 +1043,7 @@ namespace DaisyLib
             {
                 ProjectData.SetProjectError(ex);
                 er = Information.Err().Description;
+                if (MyPort.IsOpen) MyPort.Close();
                 Information.Err().Clear();
 
             }
@@ -1230,9 +1236,8 @@ namespace DaisyLib
                     }
                     S = Encoding.UTF8.GetString(str, 4, startindex);
                     string[] Valori = Strings.Split(S, ",", -1, Microsoft.VisualBasic.CompareMethod.Binary);
-                    // Field 4 is read below, but only four fields are required here, so a
-                    // four-field reply throws and is reported through the catch block.
-                    if (Valori.Length > 3)
+                    // Field 4 is read below, so five fields are required.
+                    if (Valori.Length > 4)
                     {
                         // Any nonzero number, not only 1, counts as an open receipt.
                         BonDeschis = Conversions.ToBoolean(Interaction.IIf(Conversions.ToDouble(Valori[0]) == 0, false, true));
@@ -1259,6 +1264,7 @@ namespace DaisyLib
             {
                 ProjectData.SetProjectError(ex);
                 er = Information.Err().Description;
+                if (MyPort.IsOpen) MyPort.Close();
                 Information.Err().Clear();
 
             }
@@ -1291,19 +1297,19 @@ namespace DaisyLib
 		        c =Sp.BytesToRead;
 		        if (c>0){
 			        cBuff=Buff.Length;
-			        Buff = (byte[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray((Array)Buff, (Array)new byte[cBuff + c - 1 + 1]);
                     TmpBuff=new byte[c-1+1];
 			        Sp.Read(TmpBuff, 0, c);
-                    // Finds the first byte in the chunk that is not 22. A chunk made only of 22
-                    // bytes is not copied into Buff.
+                    // Skips the sync bytes (22) a busy device sends ahead of its reply: only the
+                    // bytes after them are added to Buff, so a chunk made only of 22 adds nothing.
                     for (i = 0; i <= TmpBuff.Length - 1; i++)
                     if(TmpBuff[i]!=22)
                         break; 
-                    if (i < TmpBuff.Length) Array.Copy(TmpBuff, 0, Buff, cBuff, c);
+			        Buff = (byte[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray((Array)Buff, (Array)new byte[cBuff + c - i]);
+                    Array.Copy(TmpBuff, i, Buff, cBuff, c - i);
                     t0 = DateAndTime.Now;
                     // Only the last byte of the growing buffer is tested, so an ETX in the middle
                     // of a chunk does not end the read.
-                    if (Buff[Buff.Length - 1] == 3)//if last char is ETX,exit
+                    if (Buff.Length > 0 && Buff[Buff.Length - 1] == 3)//if last char is ETX,exit
                         return Buff;
                 
 		        }
@@ -1402,6 +1408,8 @@ namespace DaisyLib
                     cStatus = StrRet;
 
                 }
+                else
+                    er = "Eroare Comunicatie";
                 MyPort.Close();
                 MyPort = null;
             }
@@ -1409,6 +1417,7 @@ namespace DaisyLib
             {
                 ProjectData.SetProjectError(ex);
                 er = Information.Err().Description;
+                if (MyPort.IsOpen) MyPort.Close();
                 Information.Err().Clear();
 
             }

@@ -39,6 +39,10 @@ public class ImprimantaFiscala : IDisposable
         Enumerable.Range(1, 30).ToDictionary(i => i, i => new Utilizator { Parola = i.ToString() });
     /// <summary>Set by a test: the next reply carries a wrong last checksum digit.</summary>
     public bool CrcGresit;
+    /// <summary>Set by a test: the next reply is cut short after its 0x04 separator and ends in ETX.</summary>
+    public bool Scurt;
+    /// <summary>Set by a test: sync bytes (0x16) that the next reply is preceded by, as from a busy printer.</summary>
+    public int Sincron;
 
     readonly SerialPort port;
     readonly Thread fir;
@@ -76,6 +80,12 @@ public class ImprimantaFiscala : IDisposable
             // A frame with a wrong checksum is refused with a lone NAK (0x15), on which the driver resends.
             var r = f.AsSpan(f.Length - 5, 4).SequenceEqual(Bcc(f.Skip(1).Take(f.Length - 6)))
                 ? Raspunde(f[2], f[3], Encoding.UTF8.GetString(f, 4, f.Length - 10)) : new byte[] { 0x15 };
+            if (Sincron > 0)
+            {
+                port.Write(Enumerable.Repeat((byte)0x16, Sincron).ToArray(), 0, Sincron);
+                Sincron = 0;
+                Thread.Sleep(100);
+            }
             port.Write(r, 0, r.Length);
         }
     }
@@ -147,6 +157,7 @@ public class ImprimantaFiscala : IDisposable
         r.Add(5);
         var crc = Bcc(r.Skip(1));
         if (CrcGresit) { crc[3] ^= 1; CrcGresit = false; }
+        if (Scurt) { Scurt = false; return r.Take(r.IndexOf(4) + 1).Append((byte)3).ToArray(); }
         r.AddRange(crc);
         r.Add(3);
         return r.ToArray();

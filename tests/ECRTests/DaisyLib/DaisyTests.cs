@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using DaisyLib;
 using FiscalPrinter;
 using Xunit;
@@ -73,6 +74,10 @@ public sealed class DaisyTests : IDisposable
         (P.Card, P.Numerar, P.NrZ, P.ID, P.NrInv) = (1250, 34567, 41, 7, 12);
         d.StatusECR(pty.A, ref er);
         Assert.Equal(("", 12.50m, 345.67m, 41L, 7L, 12L), (er, d.Card, d.Cash, d.NrZ, d.ID, d.NrInv));
+
+        (P.Sincron, P.NrZ) = (3, 42);  // busy: sync bytes ahead of the reply
+        d.StatusECR(pty.A, ref er);
+        Assert.Equal(("", 42L), (er, d.NrZ));
     }
 
     [Fact]
@@ -121,8 +126,38 @@ public sealed class DaisyTests : IDisposable
         P.Dispose();  // nothing answers on the other end any more
         d.SetDatetime(pty.A, "0000", ref er);
         Assert.Equal("Eroare Port Comunicatie", er);
+        string cote = "";
+        d.CoteTVA(pty.A, ref cote, ref er);
+        Assert.Equal("Eroare Comunicatie", er);
+        d.ResetUser(pty.A, 1, "1", ref er);
+        Assert.Equal("Eroare Comunicatie", er);
+        d.RapZeroArt(pty.A, ref er);
+        Assert.Equal("Eroare Comunicatie", er);
 
         d.StatusECR(Path.Combine(Path.GetTempPath(), "no-such-port"), ref er);
         Assert.NotEqual("", er);
+    }
+
+    /// <summary>This process's open files on the driver's end of the line.</summary>
+    int DeschiseA()
+    {
+        string tty = File.ResolveLinkTarget(pty.A, true).FullName;
+        return Directory.GetFiles("/proc/self/fd").Count(f => File.ResolveLinkTarget(f, false)?.FullName == tty);
+    }
+
+    [Fact]
+    public void ShortReply_IsAnError_AndThePortIsClosed()
+    {
+        bool deschis = false; int articole = 0; decimal suma = 0, platit = 0, rest = 0;
+        foreach (Action apel in new Action[] {
+            () => d.SetDatetime(pty.A, P.Parola, ref er), () => d.ResetUser(pty.A, 1, "1", ref er),
+            () => d.DiagnosticECR(pty.A, ref er), () => d.StatusECR(pty.A, ref er), () => d.RapZeroArt(pty.A, ref er),
+            () => d.FRStatus(pty.A, ref deschis, ref articole, ref suma, ref platit, ref rest, ref er) })
+        {
+            P.Scurt = true;
+            apel();
+            Assert.NotEqual("", er);
+            Assert.Equal(0, DeschiseA());
+        }
     }
 }
