@@ -247,10 +247,10 @@ namespace ECRData
                     ucAbo.DataContext = AboNou;
                     stkSuma.DataContext = AboNou;
                     ucAbo.Visibility = Visibility.Visible;
-                    // A receipt that was issued but whose card write failed leaves bilc set, so
-                    // putting the same card back retries the write without issuing a second
-                    // receipt.
-                    if(bilc != null)
+                    // A receipt that was issued (bonEmis) but whose card write failed leaves bilc
+                    // set, so putting the same card back retries the write without issuing a
+                    // second receipt. While the receipt is still being issued nothing is written.
+                    if(bilc != null && bonEmis)
                         biletEmisFunc("");
                 }
             }

@@ -472,7 +472,7 @@ namespace ECRData
 
         }
         private delegate void powertimer_TickHandler();
-        private static powertimer_TickHandler powertimer_TickEvent;
+        private powertimer_TickHandler powertimer_TickEvent;
         private void Powertimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             if (powertimer_TickEvent == null)

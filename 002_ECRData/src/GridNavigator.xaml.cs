@@ -62,13 +62,10 @@ namespace ECRData
       private void MGrid_CurrentCellChanged(object sender, EventArgs e)
       {
          var item = mGrid.CurrentCell;
-         // Remembers the column that GridFocus returns to. Before the grid is loaded, the position
-         // in Columns is used instead of DisplayIndex.
+         // Remembers the column that GridFocus returns to, by its position in Columns (not its
+         // DisplayIndex, which changes when the user reorders the columns).
          if (mGrid.CurrentCell.Column != null)
-            if (mGrid.IsLoaded)
-               curColumn = mGrid.CurrentCell.Column.DisplayIndex;
-            else
-               curColumn = mGrid.Columns.IndexOf(mGrid.CurrentCell.Column);
+            curColumn = mGrid.Columns.IndexOf(mGrid.CurrentCell.Column);
          // Cell selection modes move CurrentItem, while full-row mode may only set SelectedItem.
          object curobj = null;
          if (mGrid.CurrentItem != null)
@@ -176,7 +173,7 @@ namespace ECRData
          // Keeps the first selected cell's column so the jump stays in the same column; otherwise
          // column 0.
          if (mGrid.SelectedCells.Count > 0)
-            indx = mGrid.SelectedCells[0].Column.DisplayIndex;
+            indx = mGrid.Columns.IndexOf(mGrid.SelectedCells[0].Column);
          object item;
          if (pLast)
             item = mGrid.Items[mGrid.Items.Count - 1];

@@ -61,12 +61,9 @@ namespace ECRData
                     {
                         String strPVal = param.Value;
                         if (strPVal == null) strPVal = "";
-                        // Only these four characters are escaped, and only in values; names are
-                        // added as given. "+" goes first so that "1.5+2" becomes "1%2E5%2B2".
-                        strPVal = strPVal.Replace("+", "%2B");
-                        strPVal = strPVal.Replace("/", "%2F");
-                        strPVal = strPVal.Replace("=", "%3D");
-                        strPVal = strPVal.Replace(".", "%2E");
+                        // Values are escaped whole (names are added as given), so "&", "#", "%" or a
+                        // space stay in the value: "1.5+2 &" becomes "1.5%2B2%20%26".
+                        strPVal = Uri.EscapeDataString(strPVal);
                         // The flag keeps "&" off the first pair: a then b gives "?a=1&b=2".
                         if (primul == true) uri += "&";
                         primul = true;
@@ -114,22 +111,22 @@ namespace ECRData
                     {
                         String strPVal = param.Value;
                         if (strPVal == null) strPVal = "";
-                        strPVal = strPVal.Replace("+", "%2B");
-                        strPVal = strPVal.Replace("/", "%2F");
-                        strPVal = strPVal.Replace("=", "%3D");
-                        strPVal = strPVal.Replace(".", "%2E");
+                        strPVal = Uri.EscapeDataString(strPVal);
                         if (primul == true) uri += "&";
                         primul = true;
                         uri += param.Name + "=" + strPVal;
                     }
                 }
                 // pregatire apel http de tip Post
-                WebClient client = new WebClient();
-                // Unlike Get, the body is declared UTF-8.
-                String contentType = "text/plain; charset=utf-8";
-                client.Headers[HttpRequestHeader.ContentType] = contentType;
-                // executare apel HTTP
-                uri = client.UploadString(uri, "POST", data);
+                using (WebClient client = new WebClient())
+                {
+                    // Unlike Get, the body is declared UTF-8, and sent as UTF-8.
+                    client.Encoding = System.Text.Encoding.UTF8;
+                    String contentType = "text/plain; charset=utf-8";
+                    client.Headers[HttpRequestHeader.ContentType] = contentType;
+                    // executare apel HTTP
+                    uri = client.UploadString(uri, "POST", data);
+                }
                 return uri;  
             }
             catch (Exception err)

@@ -896,21 +896,27 @@ namespace ECRData
                         else
                             s1 = this.Firma.Trim();
 
-                        if (s1.Length + 1 + mCIF.Length > 32)
-                        {
-                            int w = s1.Length + 1 + mCIF.Length - 32;
-                            s1 = s1.Substring(0, s1.Length - w);
-                        }
-
+                        // Blocks 1 and 2 hold 16 bytes each, counted in UTF-8 (a letter such as "ș"
+                        // takes two), and block 1 ends on a whole letter: the name is shortened
+                        // until both parts fit.
                         s1 = s1.Replace(";", "");
-                        s1 = s1 + ";" + mCIF;
-                        string s2 = "";
-                        if (s1.Length > 16)
+                        string s2;
+                        int k;
+                        while (true)
                         {
-                            s2 = s1.Substring(16);
-                            s1 = s1.Substring(0, 16);
+                            string t = s1 + ";" + mCIF;
+                            k = t.Length;
+                            while (UTF8Encoding.UTF8.GetByteCount(t.Substring(0, k)) > 16)
+                                k--;
+                            s2 = t.Substring(k);
+                            if (UTF8Encoding.UTF8.GetByteCount(s2) <= 16)
+                            {
+                                s1 = t.Substring(0, k);
+                                break;
+                            }
+                            s1 = s1.Substring(0, s1.Length - 1);
                         }
-                        else
+                        if (s2.Length == 0)
                             s1 += new string(' ', 16 - s1.Length);
                         
                         buf = UTF8Encoding.UTF8.GetBytes(s1);

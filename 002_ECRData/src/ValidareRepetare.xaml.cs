@@ -27,8 +27,6 @@ namespace ECRData
             lbRatio.Visibility = Visibility.Collapsed;
             progressBar.Visibility = Visibility.Collapsed;
             lbError.Visibility = Visibility.Collapsed;
-            if (!CardPrezent) tbkRidicat.Visibility = Visibility.Visible;
-            else tbkRidicat.Visibility = Visibility.Collapsed;
             try { WindowStartupLocation = WindowStartupLocation.CenterScreen; }
             catch (Exception) { }
         }
@@ -48,6 +46,9 @@ namespace ECRData
             // from code or the cancel button. This runs in Loaded because the window handle exists
             // only by then.
             SetWindowLong(hwnd, GWL_STYLE, GetWindowLong(hwnd, GWL_STYLE) & ~WS_SYSMENU);
+            // CardPrezent is set by the caller after the constructor, so it is read here.
+            if (!CardPrezent) tbkRidicat.Visibility = Visibility.Visible;
+            else tbkRidicat.Visibility = Visibility.Collapsed;
              
             // nfcCard must be set before the window loads, or progress events are never received.
             if (nfcCard != null)

@@ -846,7 +846,7 @@ namespace ECRData
 
         private void DoubleClickButton_Loaded(object sender, RoutedEventArgs e)
         {
-            if (firstload) bBrush = this.Background;
+            if (firstload) { bBrush = this.Background; firstload = false; }
         }
 
         public double Interval
@@ -915,6 +915,7 @@ namespace ECRData
             {
                 //Etapa st.2
                 btstate = 2;
+                tm.Stop();
                 Background = Brushes.Red;
                 
                 //Force UI repaint

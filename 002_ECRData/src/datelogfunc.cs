@@ -59,7 +59,7 @@ namespace ECRData
                             break;
                         k = k + 1;
                     }
-                    len = k - index + 1;
+                    len = k - index + (k < buf.Length ? 1 : 0);
                 }
                 String valInitial = System.Text.Encoding.ASCII.GetString(buf, index, len);
                 // Cuts at the first zero character, so any padding written after the terminator in
@@ -226,7 +226,7 @@ namespace ECRData
                 len = 1;
                 if (pt == typeof(bool))
                 {
-                    if ((bool)o == true)
+                    if (o != null && (bool)o == true)
                         o = (byte)1;
                     else o = (byte)0;
                 }

@@ -68,6 +68,7 @@ namespace ECRData {
 		}
 
 		private void chkPer2_Click(object sender, RoutedEventArgs e) {
+			if(Abonament == null) return;
 			if(Abonament.Perioada2) {
 				chkIntegral.IsChecked = false;
 			} else {
@@ -83,6 +84,7 @@ namespace ECRData {
 		}
 
 		private void chkIntegral_Click(object sender, RoutedEventArgs e) {
+			if(Abonament == null) return;
 			if(Abonament.Integral) {
 				if(Abonament == null || Abonament.DeLa.Year < 2000) return;
 				Abonament.Perioada2 = false;

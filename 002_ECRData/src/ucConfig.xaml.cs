@@ -149,6 +149,7 @@ namespace ECRData
                 {
                     NfcCard old = cardnfc;
                     cardnfc = value;
+                    if (old != null) old.DeviceListChanged -= Cardnfc_DeviceListChanged;
                     if (cardnfc != null)
                     {
                        
@@ -156,7 +157,6 @@ namespace ECRData
                         cardnfc.DeviceListChanged += Cardnfc_DeviceListChanged;
                         this.Cardnfc_DeviceListChanged();
                     }
-                    else old.DeviceListChanged -= Cardnfc_DeviceListChanged;
                 }
 
             }

@@ -52,7 +52,7 @@ namespace ECRData
         private static extern int _mpvSetOptionString(IntPtr mpvHandle, byte[] name, byte[] value);
 
         [DllImport(libmpv, CallingConvention = CallingConvention.Cdecl, EntryPoint = "mpv_get_property_string", CharSet = CharSet.Ansi, SetLastError = true, BestFitMapping = false)]
-        private static extern int _mpvGetPropertyString(IntPtr mpvHandle, byte[] name, int format, IntPtr data);
+        private static extern IntPtr _mpvGetPropertyString(IntPtr mpvHandle, byte[] name, int format, IntPtr data);
 
         [DllImport(libmpv, CallingConvention = CallingConvention.Cdecl, EntryPoint = "mpv_get_property", CharSet = CharSet.Ansi, SetLastError = true, BestFitMapping = false)]
         private static extern int _mpvGetProperty(IntPtr mpvHandle, byte[] name, int format, IntPtr data);
@@ -494,7 +494,7 @@ namespace ECRData
         {
             if (_mpvHandle == IntPtr.Zero) return true;
             IntPtr data = Marshal.AllocHGlobal(Marshal.SizeOf(100));
-            _mpvGetPropertyString(_mpvHandle, GetUtf8Bytes("pause"), MPV_FORMAT_STRING, data);
+            _mpvFree(_mpvGetPropertyString(_mpvHandle, GetUtf8Bytes("pause"), MPV_FORMAT_STRING, data));
             Marshal.FreeHGlobal(data);
             return isPaused;
 
@@ -502,9 +502,13 @@ namespace ECRData
         public object mpvGetProperty(IntPtr _mpvHandle, string S, int F){
             if (_mpvHandle == IntPtr.Zero) return IntPtr.Zero;
             IntPtr data = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(Int64)));
-            _mpvGetProperty(_mpvHandle, GetUtf8Bytes(S), F, data);
+            int err = _mpvGetProperty(_mpvHandle, GetUtf8Bytes(S), F, data);
             object result;
-            if (F == MPV_FORMAT_DOUBLE)
+            // A property not available yet (an error code below 0) reads as NaN, which
+            // changeStatus skips.
+            if (err < 0 && F == MPV_FORMAT_DOUBLE)
+                result = double.NaN;
+            else if (F == MPV_FORMAT_DOUBLE)
                 result = Marshal.PtrToStructure(data, typeof(double));
             else
                 result = Marshal.PtrToStructure(data, typeof(Int64));
@@ -551,6 +555,8 @@ namespace ECRData
 
         private void DoMpvCommand(params string[] args)
         {
+            // No player loaded (before the first video or after CloseVideo): nothing to command.
+            if (_mpvHandle == IntPtr.Zero) return;
             IntPtr[] byteArrayPointers;
             var mainPtr = AllocateUtf8IntPtrArrayWithSentinel(args, out byteArrayPointers);
             _mpvCommand(_mpvHandle, mainPtr);

@@ -76,6 +76,12 @@ public sealed class MasterTests : IClassFixture<ApiServerFixture>
         m.CheckCasa();
         Assert.False(m.SerieOK);
         Assert.StartsWith("Eroare: ", m.SerieError);
+
+        var cm = new CasaMarcat { Serie = "CK2", Pwd = "P&w #1%", IdFirma = 1 };  // reaches the server whole
+        op.SaveCasaMarcat(cm, false);
+        (m.SerieCasa, m.AccessCode) = ("CK2", cm.Pwd);
+        m.CheckCasa();
+        Assert.True(m.SerieOK);
     }
 
     [Fact]

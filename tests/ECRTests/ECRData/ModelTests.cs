@@ -112,6 +112,19 @@ public class ModelTests
     }
 
     [Fact]
+    public void Datelogfunc_NullableBool_IsWrittenAndReadBackAsNull()
+    {
+        var p = typeof(Abonament).GetProperty("BonEmis");
+        byte[] buf = new byte[2];
+        int i = 0;
+        datelogfunc.GetBytes(new Abonament { BonEmis = null }, p, 0, ref buf, ref i);
+        var r = new Abonament { BonEmis = true };
+        i = 0;
+        datelogfunc.SetValue(r, p, 0, ref buf, ref i);
+        Assert.Equal(((bool?)null, 2), (r.BonEmis, i));
+    }
+
+    [Fact]
     public void User_LoginCasa()
     {
         string f = Path.GetTempFileName();

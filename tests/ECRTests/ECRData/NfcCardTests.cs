@@ -138,6 +138,10 @@ public class NfcCardTests : IDisposable
         Assert.Null(c.WriteCard());
 
         Assert.Equal("Card invalid (Transport SRL)", Reciteste("87654321").CardError);
+        var d = Reciteste("12345678");
+        d.Firma = "Călători Iași";  // 16 bytes in UTF-8: ";" and the CIF go to block 2
+        Assert.Null(d.WriteCard());
+        Assert.Equal("Card invalid (Călători Iași)", Reciteste("87654321").CardError);
         var faraCif = Reciteste("RO");
         Assert.Equal("Eroare initializare: lipseste CF propriu.", faraCif.CardError);
         Assert.Equal("Eroare initializare: lipseste CF propriu.", faraCif.WriteCard());
