@@ -54,11 +54,10 @@ namespace ECRNetManager
         void MGrid_CurrentCellChanged(object sender, EventArgs e)
         {
             DataGridCellInfo selCellInfo = mGrid.CurrentCell;
+            // The column's position in Columns, which GridFocus indexes (not its DisplayIndex,
+            // which changes when the user reorders the columns).
             if (selCellInfo.Column != null)
-                if (mGrid.IsLoaded)
-                    curColumn = selCellInfo.Column.DisplayIndex;
-                else
-                    curColumn = mGrid.Columns.IndexOf(selCellInfo.Column);
+                curColumn = mGrid.Columns.IndexOf(selCellInfo.Column);
         }
 
         private static void OnSetDataGrid(DependencyObject d, DependencyPropertyChangedEventArgs e)

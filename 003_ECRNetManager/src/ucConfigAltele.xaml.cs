@@ -257,6 +257,8 @@ namespace ECRNetManager
                 foreach (DataGridCellInfo dc in tb.SelectedCells)
                 {
                     Discount data = dc.Item as Discount;
+                    // A cell of the blank new-item row holds no Discount.
+                    if (data == null) continue;
                     string title = (string)dc.Column.Header;
                     // Columns are told apart by header text: one containing "Valoare", or exactly
                     // "denumire", ignoring case. Every other column is the visibility column.

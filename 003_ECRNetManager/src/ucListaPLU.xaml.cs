@@ -130,9 +130,11 @@ namespace ECRNetManager
           }
         }
       // A price that is missing, reversed or off the route makes the counts differ.
-      // PreturiSortTraseu is already true at this point.
+      // PreturiSortTraseu is already true at this point, so the grid goes back to Preturi itself
+      // (not a sorted copy), where added rows are kept.
       if (preturiVizibile.Count != Preturi.Count)
       {
+        this.gridPreturi.ItemsSource = this.Preturi;
         Mouse.OverrideCursor = null;
         System.Windows.MessageBox.Show("Preturile nu sunt sincronizate cu localitatile. Dati Generare.");
         return;

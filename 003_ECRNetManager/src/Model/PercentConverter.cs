@@ -56,11 +56,10 @@ namespace ECRNetManager.Model
                 // 0.19, while "0.5" stays 0.5.
                 if (percentage || (d >= 1 && d <= 100))
                     d /= 100;
-                // Success returns a decimal, but failure returns the int 0.
                 return d;
             }
             else
-                return 0;
+                return decimal.Zero;
         }
     }
 
